@@ -49,5 +49,6 @@ namespace JalreNor.EArsiv
             = new System.Web.Script.Serialization.JavaScriptSerializer
                 { MaxJsonLength = int.MaxValue, RecursionLimit = 16 };
         public static string Yaz(object o) { return S.Serialize(o); }
+        public static T Oku<T>(string s) { return S.Deserialize<T>(s); }
     }
 }

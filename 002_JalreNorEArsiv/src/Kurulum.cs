@@ -65,7 +65,7 @@ namespace JalreNor.EArsiv
             string gecici = hedef + ".yeni";
             if (Directory.Exists(gecici)) Directory.Delete(gecici, true);
             Directory.CreateDirectory(gecici);
-            string on = gecici.TrimEnd('\\') + "\\";
+            string on = gecici.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var akim = Assembly.GetExecutingAssembly().GetManifestResourceStream("JalreNor.paket.zip"))
             using (var zip = new ZipArchive(akim, ZipArchiveMode.Read))
             {
