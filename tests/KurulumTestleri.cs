@@ -24,8 +24,10 @@ namespace JalreNor.EArsiv.Testler
             using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + kurulum + "\" " + argumanlar)
                 { UseShellExecute = false, RedirectStandardOutput = true }))
             {
+                bool bitti = p.WaitForExit(30000);
+                if (!bitti) p.Kill();
+                Assert.True(bitti);
                 cikti = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
                 return p.ExitCode;
             }
         }
