@@ -15,9 +15,9 @@ using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2PrintOrientation { Portrait, Landscape }
+    public enum CoreWebView2HostResourceAccessKind { Deny }
+    public enum CoreWebView2PermissionState { Deny }
+    public enum CoreWebView2PrintOrientation { Portrait }
 
     public class CoreWebView2EnvironmentOptions
     {
