@@ -129,14 +129,15 @@ namespace JalreNor.EArsiv.Testler
             return port;
         }
 
-        // surum.json ile Kurulum.exe'yi 127.0.0.1'den sunar ve guncellemeyi dener.
-        private static bool Guncelle(string surum, byte[] kurulum)
+        // surum.json'u kurulum'un SHA-256 ozetiyle, Kurulum.exe'yi (sunulan ya da kurulum) 127.0.0.1'den sunar ve guncellemeyi dener.
+        private static bool Guncelle(string surum, byte[] kurulum, byte[] sunulan = null)
         {
             string adres = "http://127.0.0.1:" + BosPort() + "/";
+            string ozet = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(kurulum)).Replace("-", "");
             Dictionary<string, byte[]> dosyalar = new Dictionary<string, byte[]>
             {
-                { "/surum.json", Encoding.UTF8.GetBytes("{\"surum\": \"" + surum + "\", \"kurulum\": \"" + adres + "Kurulum.exe\"}") },
-                { "/Kurulum.exe", kurulum }
+                { "/surum.json", Encoding.UTF8.GetBytes("{\"surum\": \"" + surum + "\", \"kurulum\": \"" + adres + "Kurulum.exe\", \"sha256\": \"" + ozet + "\"}") },
+                { "/Kurulum.exe", sunulan ?? kurulum }
             };
             using (HttpListener dinleyici = new HttpListener())
             {
@@ -169,6 +170,8 @@ namespace JalreNor.EArsiv.Testler
         public void YeniSurumdeKurulumIndirilir()
         {
             byte[] kurulum = Encoding.UTF8.GetBytes("yeni kurulum");
+            Assert.False(Guncelle("2.2.0", kurulum, Encoding.UTF8.GetBytes("degismis kurulum")));
+            Assert.False(File.Exists(Path.Combine(Yollar.Yerel, "Kurulum.exe")));
             Guncelle("2.2.0", kurulum);
             Assert.Equal(kurulum, File.ReadAllBytes(Path.Combine(Yollar.Yerel, "Kurulum.exe")));
         }

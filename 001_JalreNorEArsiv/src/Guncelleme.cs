@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace JalreNor.EArsiv
@@ -23,7 +24,10 @@ namespace JalreNor.EArsiv
 
                 string kurulum = Path.Combine(Yollar.Yerel, "Kurulum.exe");
                 Directory.CreateDirectory(Yollar.Yerel);
-                File.WriteAllBytes(kurulum, Indir(bilgi["kurulum"]));
+                byte[] dosya = Indir(bilgi["kurulum"]);
+                using (SHA256 ozet = SHA256.Create())
+                    if (!string.Equals(BitConverter.ToString(ozet.ComputeHash(dosya)).Replace("-", ""), bilgi["sha256"], StringComparison.OrdinalIgnoreCase)) return false;
+                File.WriteAllBytes(kurulum, dosya);
                 Process.Start(new ProcessStartInfo(kurulum, "/sessiz /ac") { UseShellExecute = false });
                 return true;
             }

@@ -90,7 +90,8 @@ namespace JalreNor.EArsiv
             {
                 string eski = hedef + ".eski-" + DateTime.Now.ToString("yyyyMMddHHmmss");
                 Tasi(hedef, eski);
-                Tasi(gecici, hedef);
+                try { Tasi(gecici, hedef); }
+                catch (Exception) { Tasi(eski, hedef); throw; }
                 try { Directory.Delete(eski, true); } catch (Exception) { }
             }
             else Tasi(gecici, hedef);
