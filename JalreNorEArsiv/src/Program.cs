@@ -154,7 +154,7 @@ namespace JalreNor.EArsiv
             kopru = new Kopru(this);
             cv.AddHostObjectToScript("ana", kopru);
             await cv.AddScriptToExecuteOnDocumentCreatedAsync(
-                "window.__OAI_MASAUSTU__ = { surum: '2.1.0' };");
+                "window.__OAI_MASAUSTU__ = { surum: '" + Surum.Metin + "' };");
 
             // Ince kaydirma cubugu.
             await cv.AddScriptToExecuteOnDocumentCreatedAsync(

@@ -191,7 +191,7 @@ namespace JalreNor.EArsiv
         {
             base.OnShown(e);
             string hedef = deneme ?? Kurulum.ProgramKlasoru;
-            string exe = Path.Combine(hedef, "JALRENOR e-Arsiv.exe");
+            string exe = Path.Combine(hedef, Kurulum.Exe);
             try
             {
                 await Task.Run(delegate
@@ -237,7 +237,7 @@ namespace JalreNor.EArsiv
 
         public KurulumPenceresi()
         {
-            bool kurulu = File.Exists(Path.Combine(Kurulum.ProgramKlasoru, "JALRENOR e-Arsiv.exe"));
+            bool kurulu = File.Exists(Path.Combine(Kurulum.ProgramKlasoru, Kurulum.Exe));
             Text = "PRITELIN e-Arşiv Kurulum"; try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
             AutoScaleMode = AutoScaleMode.None;
             olcek = Math.Max(1f, EkranOlcegi());
@@ -262,7 +262,7 @@ namespace JalreNor.EArsiv
 
         async Task AnaTiklandi()
         {
-            string exe = Path.Combine(Kurulum.ProgramKlasoru, "JALRENOR e-Arsiv.exe");
+            string exe = Path.Combine(Kurulum.ProgramKlasoru, Kurulum.Exe);
             if (kuruldu) { try { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Kurulum.ProgramKlasoru }); } catch (Exception) { } Close(); return; }
             anaDugme.Enabled = ikinciDugme.Enabled = masaustuKutusu.Enabled = false; cubuk.Visible = true;
             bool masaustu = masaustuKutusu.Checked;
