@@ -52,7 +52,7 @@ namespace JalreNor.EArsiv
                 cw.NavigationStarting += (s, a) => { if (!ilk) a.Cancel = true; ilk = false; };
                 cw.NewWindowRequested += (s, a) => a.Handled = true;
 
-                var bitti = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                var bitti = new TaskCompletionSource<bool>();
                 cw.NavigationCompleted += (s, a) => bitti.TrySetResult(a.IsSuccess);
 
                 wv.NavigateToString(html);

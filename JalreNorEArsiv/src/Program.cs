@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -184,12 +186,12 @@ namespace JalreNor.EArsiv
 
         internal void Sonuc(string kimlik, object sonuc)
         {
-            Gonder(new System.Collections.Generic.Dictionary<string, object> {
+            Gonder(new Dictionary<string, object> {
                 { "kimlik", kimlik }, { "sonuc", sonuc } });
         }
         internal void Hata(string kimlik, string hata, bool ag)
         {
-            Gonder(new System.Collections.Generic.Dictionary<string, object> {
+            Gonder(new Dictionary<string, object> {
                 { "kimlik", kimlik }, { "hata", hata }, { "ag", ag } });
         }
 
@@ -223,12 +225,11 @@ namespace JalreNor.EArsiv
             try
             {
                 if (!File.Exists(pencereDosyasi)) return;
-                int[] p = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    File.ReadAllText(pencereDosyasi).Split(','), x => int.Parse(x)));
+                int[] p = File.ReadAllText(pencereDosyasi).Split(',').Select(x => int.Parse(x)).ToArray();
                 Rectangle r = new Rectangle(p[0], p[1], p[2], p[3]);
                 if (r.Width < MinimumSize.Width || r.Height < MinimumSize.Height) return;
                 // Hicbir ekranla kesismeyen konum kullanilmaz.
-                if (!System.Linq.Enumerable.Any(Screen.AllScreens, x => x.WorkingArea.IntersectsWith(r)))
+                if (!Screen.AllScreens.Any(x => x.WorkingArea.IntersectsWith(r)))
                     return;
                 StartPosition = FormStartPosition.Manual;
                 Bounds = r;
