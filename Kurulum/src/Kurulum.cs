@@ -129,13 +129,13 @@ namespace JalreNor.EArsiv
             object kabuk = Activator.CreateInstance(kabukTuru);
             try
             {
-                object baglama = kabukTuru.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, kabuk, new object[] { lnk });
-                var baglamaTuru = baglama.GetType();
-                baglamaTuru.InvokeMember("TargetPath", BindingFlags.SetProperty, null, baglama, new object[] { hedef });
-                baglamaTuru.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, baglama, new object[] { Path.GetDirectoryName(hedef) });
-                baglamaTuru.InvokeMember("IconLocation", BindingFlags.SetProperty, null, baglama, new object[] { hedef + ",0" });
-                baglamaTuru.InvokeMember("Description", BindingFlags.SetProperty, null, baglama, new object[] { aciklama });
-                baglamaTuru.InvokeMember("Save", BindingFlags.InvokeMethod, null, baglama, null);
+                object kisayol = kabukTuru.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, kabuk, new object[] { lnk });
+                var kisayolTuru = kisayol.GetType();
+                kisayolTuru.InvokeMember("TargetPath", BindingFlags.SetProperty, null, kisayol, new object[] { hedef });
+                kisayolTuru.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, kisayol, new object[] { Path.GetDirectoryName(hedef) });
+                kisayolTuru.InvokeMember("IconLocation", BindingFlags.SetProperty, null, kisayol, new object[] { hedef + ",0" });
+                kisayolTuru.InvokeMember("Description", BindingFlags.SetProperty, null, kisayol, new object[] { aciklama });
+                kisayolTuru.InvokeMember("Save", BindingFlags.InvokeMethod, null, kisayol, null);
             }
             finally { Marshal.FinalReleaseComObject(kabuk); }
         }
